@@ -36,6 +36,7 @@ public class MP3PlayerTests
 		bool finished = false;
 		player.passcallback(() => ticks++);
 		player.passfinishevent(() => finished = true);
+		File.Delete("waveout.wav");
 		player.play(mono);
 		Assert.Equal(1, player.status());
 		Assert.True(pump(() => finished, 8000));
