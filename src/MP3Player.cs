@@ -105,16 +105,16 @@ namespace PRITEDOR {
 		{
 			// The first check comes 1000 ms after open or play; later checks run every 100 ms.
 			timer2.Interval=100;
-			// status also returns 0 when init fails, so either case fires the finish callback once
-			// and stops both timers.
+			// status also returns 0 when init fails, so either case stops both timers and fires the
+			// finish callback once; a play or open made by that callback starts them again.
 			if (status()==0)
 			{
+				timer2.Enabled=false;
+				timer.Enabled=false;
 				if (funcaofinish!=null)
 				{
 					funcaofinish();
 				}
-				timer2.Enabled=false;
-				timer.Enabled=false;
 			}
 
 

@@ -47,6 +47,19 @@ public class MP3PlayerTests
 	}
 
 	[Fact]
+	public void a_finish_callback_that_plays_the_next_track_gets_its_progress_and_finish()
+	{
+		MP3Player player = new MP3Player();
+		int finishes = 0;
+		int ticks = 0;
+		player.passfinishevent(() => { if (++finishes == 1) { player.play(mono); ticks = 0; } });
+		player.passcallback(() => ticks++);
+		player.play(stereo);
+		Assert.True(pump(() => finishes == 2, 8000));
+		Assert.True(ticks > 0);
+	}
+
+	[Fact]
 	public void open_waits_paused_until_resume()
 	{
 		MP3Player player = new MP3Player();
