@@ -61,12 +61,12 @@ namespace PRITEDOR {
 		private System.Windows.Forms.Timer timer;
 		private System.Windows.Forms.Timer timer2;
 		public delegate void UpdateForm();
-		private UpdateForm funcaointerna ;
-		private UpdateForm funcaofinish ;
+		private UpdateForm progresscallback ;
+		private UpdateForm finishcallback ;
 		/// <summary>
 		/// Holds the DLL's checkfile result from the last open or play; 0 means no error.
 		/// </summary>
-		private int interrocode = 0;
+		private int lasterrorcode = 0;
 
 		public MP3Player()
 		{
@@ -87,9 +87,9 @@ namespace PRITEDOR {
 		}
 		private void TimerTick(object sender, EventArgs e)
 		{
-			if (funcaointerna!=null)
+			if (progresscallback!=null)
 			{
-				funcaointerna();
+				progresscallback();
 			}
 			// After the first 200 ms tick, or the 3000 ms delay set by a seek, the callback
 			// settles to once per second.
@@ -111,9 +111,9 @@ namespace PRITEDOR {
 			{
 				timer2.Enabled=false;
 				timer.Enabled=false;
-				if (funcaofinish!=null)
+				if (finishcallback!=null)
 				{
-					funcaofinish();
+					finishcallback();
 				}
 			}
 
@@ -182,10 +182,10 @@ namespace PRITEDOR {
 			StringBuilder string2BUILDER = new StringBuilder(300);
 			StringBuilder string3BUILDER = new StringBuilder(300);
 			string1BUILDER.Append(filename); 
-			// The verdict is kept in interrocode rather than returned; open and play carry on
+			// The verdict is kept in lasterrorcode rather than returned; open and play carry on
 			// whatever it says, so callers read it through getlasterror.
 			a=CallWindowProcStringBuilder(dllfunction,"checkfile",string1BUILDER,string2BUILDER,string3BUILDER);
-			interrocode=a;
+			lasterrorcode=a;
 		}
 		public int open(String filename)
 		{
@@ -501,11 +501,11 @@ namespace PRITEDOR {
 		{
 			// Replaces any earlier callback; passing null stops notifications while the timer
 			// keeps running.
-			funcaointerna=function;
+			progresscallback=function;
 		}
 		public void passfinishevent(UpdateForm function)
 		{
-			funcaofinish=function;
+			finishcallback=function;
 		}
 		public void goto_rspsoftware()
 		{
@@ -524,7 +524,7 @@ namespace PRITEDOR {
 			}
 			// Reads the code stored by the last open or play, not the errocode argument; codes
 			// above 3 give a single space.
-			switch(interrocode)
+			switch(lasterrorcode)
 			{
 				case 0:
 				{
@@ -552,7 +552,7 @@ namespace PRITEDOR {
 				return 0;
 			}
 			// Returns 0 both for no error and when the DLL cannot be loaded.
-			return interrocode;
+			return lasterrorcode;
 		}
 		public void About()
 		{
