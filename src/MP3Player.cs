@@ -29,11 +29,11 @@ namespace PRITEDOR {
 		/// strings, or writable 300-char buffers that the DLL fills in.
 		/// </summary>
 		[DllImport("user32", EntryPoint="CallWindowProc")]
-		static extern int CallWindowProcint(int lpPrevWndFunc,string Hwnd, int msg,int wParam,int lParam);
+		static extern int CallWindowProcint(int lpPrevWndFunc,string command, int msg,int wParam,int lParam);
 		[DllImport("user32", EntryPoint="CallWindowProc")]
-		static extern int CallWindowProcString(int lpPrevWndFunc,string Hwnd, string msg,String wParam,String lParam);
+		static extern int CallWindowProcString(int lpPrevWndFunc,string command, string msg,String wParam,String lParam);
 		[DllImport("user32", EntryPoint="CallWindowProc")]
-		static extern int CallWindowProcStringBuilder(int lpPrevWndFunc,string Hwnd, StringBuilder msg,StringBuilder wParam,StringBuilder lParam);
+		static extern int CallWindowProcStringBuilder(int lpPrevWndFunc,string command, StringBuilder msg,StringBuilder wParam,StringBuilder lParam);
 		[DllImport("winmm.dll")]
 		static extern int waveOutGetNumDevs(); 
 
@@ -204,9 +204,9 @@ namespace PRITEDOR {
 				a=CallWindowProcString(dllfunction,"bstatus"," "," "," ");
 				System.Threading.Thread.Sleep(50);
 			}
-			int FILEHANDLE=1;
+			int argument=1;
 			// The value 1 here, against 0 in play, is the only difference between the two methods.
-			a=CallWindowProcint(dllfunction,"setcontrolplayer",FILEHANDLE,0,0);
+			a=CallWindowProcint(dllfunction,"setcontrolplayer",argument,0,0);
 
 			StringBuilder string1BUILDER = new StringBuilder(300); 
 			StringBuilder string2BUILDER = new StringBuilder(300);
@@ -215,8 +215,8 @@ namespace PRITEDOR {
 			CallWindowProcStringBuilder(dllfunction,"test0",string1BUILDER,string2BUILDER,string3BUILDER);
 
 
-			FILEHANDLE=2;
-			a=CallWindowProcint(dllfunction,"test3",FILEHANDLE,0,0);
+			argument=2;
+			a=CallWindowProcint(dllfunction,"test3",argument,0,0);
 
 
 
@@ -242,8 +242,8 @@ namespace PRITEDOR {
 				a=CallWindowProcString(dllfunction,"bstatus"," "," "," ");
 				System.Threading.Thread.Sleep(50);
 			}
-			int FILEHANDLE=0;
-			a=CallWindowProcint(dllfunction,"setcontrolplayer",FILEHANDLE,0,0);
+			int argument=0;
+			a=CallWindowProcint(dllfunction,"setcontrolplayer",argument,0,0);
 
 
 			StringBuilder string1BUILDER = new StringBuilder(300); 
@@ -251,8 +251,8 @@ namespace PRITEDOR {
 			StringBuilder string3BUILDER = new StringBuilder(300);
 			string1BUILDER.Append(filename); 
 			CallWindowProcStringBuilder(dllfunction,"test0",string1BUILDER,string2BUILDER,string3BUILDER);
-			FILEHANDLE=2;
-			a=CallWindowProcint(dllfunction,"test3",FILEHANDLE,0,0);
+			argument=2;
+			a=CallWindowProcint(dllfunction,"test3",argument,0,0);
 
 
 
