@@ -158,13 +158,11 @@ namespace PRITEDOR {
 		/// </summary>
 		private int deinit()
 		{
-			int  a;
 			if (dllvalue==0)
 			{
 				return 1;
 			}
-			a=FreeLibrary(dllvalue);
-			if (a==0)
+			if (FreeLibrary(dllvalue)==0)
 			{
 				return 2;
 			}
@@ -177,15 +175,13 @@ namespace PRITEDOR {
 			{
 				return;
 			}
-			int a;
 			StringBuilder string1BUILDER = new StringBuilder(300); 
 			StringBuilder string2BUILDER = new StringBuilder(300);
 			StringBuilder string3BUILDER = new StringBuilder(300);
 			string1BUILDER.Append(filename); 
 			// The verdict is kept in lasterrorcode rather than returned; open and play carry on
 			// whatever it says, so callers read it through getlasterror.
-			a=CallWindowProcStringBuilder(dllfunction,"checkfile",string1BUILDER,string2BUILDER,string3BUILDER);
-			lasterrorcode=a;
+			lasterrorcode=CallWindowProcStringBuilder(dllfunction,"checkfile",string1BUILDER,string2BUILDER,string3BUILDER);
 		}
 		public int open(String filename)
 		{
@@ -197,7 +193,7 @@ namespace PRITEDOR {
 			int a;
 			// Closes any current track, then polls bstatus every 50 ms on the calling thread until
 			// it no longer reads 1, before the new file is passed in.
-			a=CallWindowProcString(dllfunction,"bclose"," "," "," ");
+			CallWindowProcString(dllfunction,"bclose"," "," "," ");
 			a=CallWindowProcString(dllfunction,"bstatus"," "," "," ");
 			while (a==1)
 			{
@@ -206,7 +202,7 @@ namespace PRITEDOR {
 			}
 			int argument=1;
 			// The value 1 here, against 0 in play, is the only difference between the two methods.
-			a=CallWindowProcint(dllfunction,"setcontrolplayer",argument,0,0);
+			CallWindowProcint(dllfunction,"setcontrolplayer",argument,0,0);
 
 			StringBuilder string1BUILDER = new StringBuilder(300); 
 			StringBuilder string2BUILDER = new StringBuilder(300);
@@ -216,7 +212,7 @@ namespace PRITEDOR {
 
 
 			argument=2;
-			a=CallWindowProcint(dllfunction,"test3",argument,0,0);
+			CallWindowProcint(dllfunction,"test3",argument,0,0);
 
 
 
@@ -235,7 +231,7 @@ namespace PRITEDOR {
 			}
 			checkinputfile(filename);
 			int a;
-			a=CallWindowProcString(dllfunction,"bclose"," "," "," ");
+			CallWindowProcString(dllfunction,"bclose"," "," "," ");
 			a=CallWindowProcString(dllfunction,"bstatus"," "," "," ");
 			while (a==1)
 			{
@@ -243,7 +239,7 @@ namespace PRITEDOR {
 				System.Threading.Thread.Sleep(50);
 			}
 			int argument=0;
-			a=CallWindowProcint(dllfunction,"setcontrolplayer",argument,0,0);
+			CallWindowProcint(dllfunction,"setcontrolplayer",argument,0,0);
 
 
 			StringBuilder string1BUILDER = new StringBuilder(300); 
@@ -252,7 +248,7 @@ namespace PRITEDOR {
 			string1BUILDER.Append(filename); 
 			CallWindowProcStringBuilder(dllfunction,"test0",string1BUILDER,string2BUILDER,string3BUILDER);
 			argument=2;
-			a=CallWindowProcint(dllfunction,"test3",argument,0,0);
+			CallWindowProcint(dllfunction,"test3",argument,0,0);
 
 
 
@@ -427,7 +423,7 @@ namespace PRITEDOR {
 			StringBuilder string3BUILDER = new StringBuilder(300);
 
 			CallWindowProcStringBuilder(dllfunction,"getlenstring",string1BUILDER,string2BUILDER,string3BUILDER);
-			return string1BUILDER.ToString() ;;
+			return string1BUILDER.ToString() ;
 		}
 		public int getmp3lengthseconds()
 		{
@@ -485,7 +481,7 @@ namespace PRITEDOR {
 			}
 			// The device number goes in first; the name is then read back from the first buffer
 			// filled by getnamedevice2, so these two calls must stay in this order.
-			int a=CallWindowProcint(dllfunction,"getnamedevice1",devicenumber,0,0);
+			CallWindowProcint(dllfunction,"getnamedevice1",devicenumber,0,0);
 			StringBuilder string1BUILDER = new StringBuilder(300); 
 			StringBuilder string2BUILDER = new StringBuilder(300);
 			StringBuilder string3BUILDER = new StringBuilder(300);
@@ -509,12 +505,11 @@ namespace PRITEDOR {
 		}
 		public void goto_rspsoftware()
 		{
-			int a;
 			if (init()!=0)
 			{
 				return;
 			}
-			a=CallWindowProcint(dllfunction,"gotorsp",0,0,0);
+			CallWindowProcint(dllfunction,"gotorsp",0,0,0);
 		}
 		public String getlasterrorstring(int errocode)
 		{
