@@ -12,7 +12,6 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Text;
 
-
 namespace PRITEDOR {
 	public class MP3Player 
 	{
@@ -77,9 +76,6 @@ namespace PRITEDOR {
 			timer.Interval=100;
 			timer.Tick+=new EventHandler(TimerTick);
 
-
-
-
 			timer2 = new System.Windows.Forms.Timer(); 
 			timer2.Enabled=false;
 			timer2.Interval=1000;
@@ -94,12 +90,6 @@ namespace PRITEDOR {
 			// After the first 200 ms tick, or the 3000 ms delay set by a seek, the callback
 			// settles to once per second.
 			timer.Interval=1000;
-			
-
-
-
-
-
 		}
 		private void TimerTick2(object sender, EventArgs e)
 		{
@@ -116,11 +106,6 @@ namespace PRITEDOR {
 					finishcallback();
 				}
 			}
-
-
-
-
-
 		}
 		/// <summary>
 		/// Returns 0 when loaded, 2 if the DLL will not load, 4 if the entry point is missing, and
@@ -210,11 +195,8 @@ namespace PRITEDOR {
 			string1BUILDER.Append(filename); 
 			CallWindowProcStringBuilder(dllfunction,"test0",string1BUILDER,string2BUILDER,string3BUILDER);
 
-
 			argument=2;
 			CallWindowProcint(dllfunction,"test3",argument,0,0);
-
-
 
 			// The progress callback first fires after 200 ms and the finish poll after 1000 ms.
 			timer2.Interval=1000;
@@ -241,7 +223,6 @@ namespace PRITEDOR {
 			int argument=0;
 			CallWindowProcint(dllfunction,"setcontrolplayer",argument,0,0);
 
-
 			StringBuilder string1BUILDER = new StringBuilder(300); 
 			StringBuilder string2BUILDER = new StringBuilder(300);
 			StringBuilder string3BUILDER = new StringBuilder(300);
@@ -249,10 +230,6 @@ namespace PRITEDOR {
 			CallWindowProcStringBuilder(dllfunction,"test0",string1BUILDER,string2BUILDER,string3BUILDER);
 			argument=2;
 			CallWindowProcint(dllfunction,"test3",argument,0,0);
-
-
-
-
 
 			timer2.Interval=1000;
 			timer2.Enabled=true;
@@ -461,8 +438,6 @@ namespace PRITEDOR {
 			return CallWindowProcint(dllfunction,"setwaveoutdevice",newvalue,0,0);
 		}
 
-
-
 		public int getnumberofwaveoutdevices()
 		{
 			if (init()!=0)
@@ -553,7 +528,5 @@ namespace PRITEDOR {
 		{
 			MessageBox(0, "Unlicensed version\n\n.Net library to play MP3 files , this control is using a high-quality MPEG audio decoder , and it is capable of playing layer I , II and III , has support also to MPEG 2.0 and MPEG 2.5, the decoder engine is optimized for speed when running on new processors",controlname(), 0x00040040);
 		}
-		
-		
 	}	
 }
